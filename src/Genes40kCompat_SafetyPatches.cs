@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using RimWorld;
-using RimWorld.Planet;
 using Verse;
 
 namespace Genes40kCompat
@@ -162,11 +161,7 @@ namespace Genes40kCompat
                 // Assign mother relation safely if present
                 try
                 {
-                    // The embryo is read here only as a property. When containedEmbryo is a field,
-                    // no mother relation is added, even though the spawn used the field.
-                    var embryoProp = __instance.GetType().GetProperty("containedEmbryo",
-                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    var embryo = embryoProp?.GetValue(__instance);
+                    var embryo = GetMemberValue(__instance, "containedEmbryo");
 
                     if (embryo != null)
                     {

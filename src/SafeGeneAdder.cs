@@ -355,11 +355,11 @@ namespace Genes40kCompat
                     return;
                 }
 
-                // Collect defs from the gene lists
+                // Collect defs from the other gene lists
                 var otherDefs = new HashSet<GeneDef>();
                 foreach (var f in fields)
                 {
-                    if (f.FieldType.IsGenericType && f.FieldType.GetGenericArguments().FirstOrDefault() == typeof(Gene))
+                    if (f != xenoField && f.FieldType.IsGenericType && f.FieldType.GetGenericArguments().FirstOrDefault() == typeof(Gene))
                     {
                         var val = f.GetValue(tracker) as System.Collections.IEnumerable;
                         if (val == null) continue;
