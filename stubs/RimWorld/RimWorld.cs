@@ -94,13 +94,7 @@ namespace RimWorld
 
     public class Pawn_RelationsTracker
     {
-        public Pawn pawn;
         public readonly List<DirectPawnRelation> DirectRelations = new List<DirectPawnRelation>();
-
-        public Pawn_RelationsTracker(Pawn pawn)
-        {
-            this.pawn = pawn;
-        }
 
         public void AddDirectRelation(PawnRelationDef def, Pawn otherPawn)
         {

@@ -142,14 +142,12 @@ namespace Verse
 
     public class Pawn_GeneTracker
     {
-        public Pawn pawn;
         private readonly List<Gene> endogenes = new List<Gene>();
         private readonly List<Gene> xenogenes = new List<Gene>();
         private RimWorld.XenotypeDef xenotype = null; // the mod writes it by reflection
 
         public Pawn_GeneTracker(Pawn pawn)
         {
-            this.pawn = pawn;
         }
 
         public List<Gene> Endogenes => endogenes;
@@ -193,7 +191,7 @@ namespace Verse
                 Name = new Name((kind?.defName ?? "Pawn") + " " + ++generated)
             };
             pawn.genes = new Pawn_GeneTracker(pawn);
-            pawn.relations = new RimWorld.Pawn_RelationsTracker(pawn);
+            pawn.relations = new RimWorld.Pawn_RelationsTracker();
             return pawn;
         }
     }
