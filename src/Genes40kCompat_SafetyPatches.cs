@@ -177,7 +177,10 @@ namespace Genes40kCompat
                         }
 
                         if (mother != null)
-                            fallback.relations.AddDirectRelation(PawnRelationDefOf.Child, mother);
+                            fallback.relations.AddDirectRelation(PawnRelationDefOf.Parent, mother);
+
+                        // The vat's own EmbryoBirth, skipped below, would have emptied the vat.
+                        AccessTools.Field(__instance.GetType(), "containedEmbryo")?.SetValue(__instance, null);
                     }
                 }
                 catch (Exception ex)
@@ -461,7 +464,7 @@ namespace Genes40kCompat
                                         foreach (var item in list)
                                         {
                                             if (item is Thing ti && ti.Destroyed) toRemove.Add(item);
-                                            if (item is Pawn pi && pi.Destroyed) toRemove.Add(item);
+                                            else if (item is Pawn pi && pi.Destroyed) toRemove.Add(item);
                                         }
                                         // Removal happens after the loop, because changing a list
                                         // while enumerating it with foreach throws.

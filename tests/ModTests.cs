@@ -67,7 +67,7 @@ public class ModTests
         vat.EmbryoBirth();
 
         var child = Assert.Single(map.things.OfType<Pawn>());
-        Assert.Same(embryo, vat.containedEmbryo); // the vat's own EmbryoBirth would have emptied it
+        Assert.Null(vat.containedEmbryo); // emptied, so the birth does not repeat
         Assert.Same(mother.Faction, child.Faction); // made by ApplyBirthOutcome, not the generator
         AssertNextTo(vat, child);
         var genes = DefNames(child.genes.Endogenes);
@@ -75,7 +75,7 @@ public class ModTests
         Assert.Single(genes, "BEWH_HelixomeArray");
         Assert.Single(genes, IsSpecial);
         Assert.Equal("BEWH_Primarch", child.genes.Xenotype.defName);
-        Assert.Contains(child.relations.DirectRelations, r => r.otherPawn == mother);
+        Assert.Contains(child.relations.DirectRelations, r => r.def == PawnRelationDefOf.Parent && r.otherPawn == mother);
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class ModTests
     {
         var (map, vat) = VatOnMap(null);
 
-        vat.EmbryoBirth();
+        Assert.False(EmbryoBirthCompat.EmbryoBirthPrefix(vat)); // the vat's own EmbryoBirth is skipped
 
         var child = Assert.Single(map.things.OfType<Pawn>());
         Assert.Same(PawnKindDefOf.SpaceRefugee, child.kindDef);

@@ -65,7 +65,7 @@ namespace RimWorld
 
     public static class PawnRelationDefOf
     {
-        public static PawnRelationDef Child = CoreDefs.Load(new PawnRelationDef { defName = "Child" });
+        public static PawnRelationDef Parent = CoreDefs.Load(new PawnRelationDef { defName = "Parent" });
     }
 
     public static class PreceptDefOf
