@@ -204,9 +204,9 @@ namespace Genes40kCompat
         /// embryo is found. The second is a generated refugee with no faction. Returns null only
         /// when the vat is null or an unexpected exception occurs.
         /// </summary>
-        private static Pawn SafeSpawnFallback(object __instance)
+        private static Pawn SafeSpawnFallback(object vatObj)
         {
-            if (__instance == null)
+            if (vatObj == null)
             {
                 Log.Warning("[SafeSpawnFallback] __instance is null.");
                 return null;
@@ -217,17 +217,17 @@ namespace Genes40kCompat
                 object embryo = null;
 
                 // Try get containedEmbryo from instance
-                var fieldInfo = __instance.GetType().GetField("containedEmbryo",
+                var fieldInfo = vatObj.GetType().GetField("containedEmbryo",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                var propInfo = __instance.GetType().GetProperty("containedEmbryo",
+                var propInfo = vatObj.GetType().GetProperty("containedEmbryo",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
                 // The field wins over a property of the same name. If neither exists, the embryo
                 // stays null and the generator path is used.
                 if (fieldInfo != null)
-                    embryo = fieldInfo.GetValue(__instance);
+                    embryo = fieldInfo.GetValue(vatObj);
                 else if (propInfo != null)
-                    embryo = propInfo.GetValue(__instance);
+                    embryo = propInfo.GetValue(vatObj);
 
                 var birthGenes = new List<GeneDef>();
                 Pawn mother = null;
@@ -302,7 +302,7 @@ namespace Genes40kCompat
                             // then not a Pawn, so the code drops to the generator path below.
                             // Quality is fixed at 100, and the vat is passed as the birther thing.
                             // Doctor, lord job and role assignments are null.
-                            var result = PregnancyUtility.ApplyBirthOutcome(outcome, 100f, childBirthPrecept, birthGenes, mother, __instance as Thing, father, null, null, null, false);
+                            var result = PregnancyUtility.ApplyBirthOutcome(outcome, 100f, childBirthPrecept, birthGenes, mother, vatObj as Thing, father, null, null, null, false);
                             if (result is Pawn madePawn)
                             {
                                 // Ensure genes added safely and placed on map
@@ -313,7 +313,7 @@ namespace Genes40kCompat
                                 // unspawned.
                                 if (madePawn.Map == null || !madePawn.Spawned)
                                 {
-                                    var thingInstance = __instance as Thing;
+                                    var thingInstance = vatObj as Thing;
                                     if (thingInstance != null && thingInstance.Map != null)
                                     {
                                         GenPlace.TryPlaceThing(madePawn, thingInstance.Position, thingInstance.Map, ThingPlaceMode.Near);
@@ -322,7 +322,7 @@ namespace Genes40kCompat
 
                                 // Cleanup runs only on this path, never after the generator path
                                 // below.
-                                CleanupVatReferences(__instance);
+                                CleanupVatReferences(vatObj);
                                 return madePawn;
                             }
                             else
@@ -351,7 +351,7 @@ namespace Genes40kCompat
                 // An empty gene list is passed as null, not as an empty list.
                 SafeGeneAdder.AddGenesSafely(generatedPawn, birthGenes.Any() ? birthGenes : null);
 
-                var thing = __instance as Thing;
+                var thing = vatObj as Thing;
                 // If the vat has no map, the pawn is still returned, but it is not spawned.
                 if (thing != null && thing.Map != null && !generatedPawn.Spawned)
                 {
