@@ -238,7 +238,6 @@ namespace Genes40kCompat
                     var primarchGenesObj = GetMemberValue(embryo, "PrimarchGenes");
                     // Member names are tried in order, and the first non-null value wins.
                     var birthGenesObj = GetMemberValue(embryo, "birthGenes") ??
-                                        GetMemberValue(embryo, "birthGenes") ??
                                         GetMemberValue(embryo, "BirthGenes");
 
                     // A missing gene container counts as empty, so it adds nothing. If an element
@@ -289,11 +288,6 @@ namespace Genes40kCompat
                         }
 
                         var outcome = outcomeObj as RitualOutcomePossibility;
-                        if (outcome == null && outcomeObj != null)
-                        {
-                            try { outcome = (RitualOutcomePossibility)outcomeObj; }
-                            catch { outcome = null; }
-                        }
 
                         if (outcome != null)
                         {

@@ -312,7 +312,7 @@ namespace Genes40kCompat
             }
             catch (Exception ex)
             {
-                Log.Error("[SafeGeneAdder] AddRandomSpecialGeneIfNone exception: " + ex.ToString());
+                Log.Error("[SafeGeneAdder] AddRandomSpecialGeneIfNone exception: " + ex);
             }
         }
 
