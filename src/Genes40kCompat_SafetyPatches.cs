@@ -446,8 +446,8 @@ namespace Genes40kCompat
                         // are pruned. Other collections are left as they are.
                         if (fieldType.IsGenericType)
                         {
-                            var genArgs = fieldType.GetGenericArguments().FirstOrDefault();
-                            if (genArgs == typeof(Thing) || genArgs == typeof(Pawn))
+                            var elementType = fieldType.GetGenericArguments().FirstOrDefault();
+                            if (elementType == typeof(Thing) || elementType == typeof(Pawn))
                             {
                                 try
                                 {
@@ -462,7 +462,7 @@ namespace Genes40kCompat
                                         }
                                         // Removal happens after the loop, because changing a list
                                         // while enumerating it with foreach throws.
-                                        foreach (var nre in toRemove) list.Remove(nre);
+                                        foreach (var destroyed in toRemove) list.Remove(destroyed);
                                         if (toRemove.Count > 0) Log.Message($"[Genes40kCompat] Cleanup: removed {toRemove.Count} destroyed items from list field {f.Name} on {t.Name}.");
                                     }
                                 }

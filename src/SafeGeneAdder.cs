@@ -12,7 +12,7 @@ namespace Genes40kCompat
     {
         // Automatically collect gene defs that match the special gene name pattern
         // Excludes two pawn-specific genes.
-        private static List<GeneDef> GetCandidateSpecialGenes_Auto()
+        private static List<GeneDef> GetCandidateSpecialGenes()
         {
             // The prefix test ignores case, but the two exclusions are exact, case-sensitive
             // matches, so a differently cased spelling of either name still qualifies.
@@ -222,7 +222,7 @@ namespace Genes40kCompat
             {
                 if (pawn == null || tracker == null) return;
 
-                var candidates = GetCandidateSpecialGenes_Auto();
+                var candidates = GetCandidateSpecialGenes();
                 if (candidates == null || candidates.Count == 0)
                 {
                     Log.Message("[SafeGeneAdder] No candidate special genes available; skipping random special gene.");
