@@ -48,7 +48,7 @@ namespace Genes40kCompat
                 return;
             }
 
-            // 1) Add genes from the embryo (if any)
+            // Add genes from the embryo (if any)
             if (embryoGenes != null)
             {
                 foreach (var gd in embryoGenes)
@@ -65,7 +65,7 @@ namespace Genes40kCompat
                 }
             }
 
-            // 2) Add default Genes40k primarch-specific genes if missing
+            // Add default Genes40k primarch-specific genes if missing
             var defaults = GetDefaultPrimarchGenes();
             foreach (var gd in defaults)
             {
@@ -77,7 +77,7 @@ namespace Genes40kCompat
                 }
             }
 
-            // 2b) Ensure one of the special primarch genes exists on the pawn.
+            // Ensure one of the special primarch genes exists on the pawn.
             AddRandomSpecialGeneIfNone(tracker, pawn, embryoGenes);
 
             // After we finish adding genes, proactively remove duplicate xenogene entries
@@ -106,7 +106,7 @@ namespace Genes40kCompat
                 Log.Warning("[SafeGeneAdder] set xenotype failed: " + ex.Message);
             }
 
-            // 3) Handle gender restriction: make the pawn male if female births are disabled
+            // Handle gender restriction: make the pawn male if female births are disabled
             try
             {
                 // This defaults to true, so if any reflection step fails or finds nothing, the
@@ -275,8 +275,8 @@ namespace Genes40kCompat
 
                 // Also check if pawn already contains any of the specified default primarch genes (defensive)
                 var defaultPrimarchDefs = GetDefaultPrimarchGenes().Where(g => g != null);
-                // Step 2 of AddGenesSafely runs before this call, so this is true whenever a
-                // default gene was added there.
+                // AddGenesSafely adds the default genes before this call, so this is true whenever
+                // a default gene was added there.
                 bool pawnContainsDefaultPrimarch = defaultPrimarchDefs.Any(gd => HasGeneAnywhere(tracker, gd));
 
                 // Allow addition if pawn looks like a primarch or appears to contain default primarch genes
@@ -424,5 +424,4 @@ namespace Genes40kCompat
             }.Where(x => x != null);
         }
     }
-
-    }
+}
